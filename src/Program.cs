@@ -56,13 +56,13 @@ namespace Landaren {
         // Any failure means "no update" and the launcher starts normally.
         static string[] FindUpdate() {
             try {
-                var j = Json.ToDictionary(Json.Parse(Net.GetString("https://landaren.net/download/launcher.json", 3500)));
+                var j = Json.ToDictionary(Json.Parse(Net.GetString(Config.UpdateInfo, 3500)));
                 var ver = Json.GetStringValue(j, "version");
                 var url = Json.GetStringValue(j, "url");
                 var sha = Json.GetStringValue(j, "sha256");
                 // All three fields must be present and the version newer than the one built into
                 // this exe, or no update is offered.
-                if (ver == null || url == null || sha == null || !IsNewer(ver, "1.0.6")) return null;
+                if (ver == null || url == null || sha == null || !IsNewer(ver, Config.Version)) return null;
                 // Only download addresses under the two fixed prefixes are accepted; anything else
                 // counts as no update.
                 if (!url.StartsWith("https://soltatec.github.io/", StringComparison.OrdinalIgnoreCase)

@@ -116,7 +116,7 @@ namespace Landaren {
           }
           return true;
         };
-        EnumWindows(cb, IntPtr.Zero);
+        try { EnumWindows(cb, IntPtr.Zero); } catch { break; }
         Thread.Sleep(150);
       }
     }
