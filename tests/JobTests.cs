@@ -9,14 +9,16 @@ namespace Landaren.Tests {
   public class JobTests {
     [Fact]
     public void StartHandsTheArgumentsToTheJar() {
-      string c = Stubs.NewConfig();
+      string c = Stubs.NewConfig(), exe = CopyExe();
       Stubs.ReadyRuntime(c);
+      File.WriteAllText(exe + ".old", "left by an update");
       int code;
-      string o = Stubs.Launch(Stubs.Exe, c, 0, "--no-update x \"a b\"", out code);
+      string o = Stubs.Launch(exe, c, 0, "--no-update x \"a b\"", out code);
       // Exit code 0 and no error box, although the taskbar's Windows calls are missing here.
       Assert.Equal(0, code);
-      Assert.Contains("arg: x\narg: a b\nlandaren.starter=" + Stubs.Exe + "\n", o);
+      Assert.Contains("arg: x\narg: a b\nlandaren.starter=" + exe + "\n", o);
       Assert.DoesNotContain("no-update", o);
+      Assert.False(File.Exists(exe + ".old"));
       string[] jars = Directory.GetFiles(Path.Combine(c, ".landaren", "launcher"));
       Assert.Matches("LandarenLauncher-[0-9a-f]{10}\\.jar$", Assert.Single(jars));
     }
