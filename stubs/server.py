@@ -55,6 +55,7 @@ def update():
             ("soltatec.github.io", "/launcher/Landaren.exe"): exe,
             ("github.com", "/Someone/launcher/Landaren.exe"): exe}
 
+routes = {**runtime(), **update()}
 ctx = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
 ctx.load_cert_chain(os.path.join(a.certs, "server.pem"), os.path.join(a.certs, "server.key"))
 
@@ -69,7 +70,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
     def do_GET(self):
         host = (self.headers.get("Host") or "").split(":")[0].lower()
-        body = {**runtime(), **update()}.get((host, self.path.split("?")[0]))
+        body = routes.get((host, self.path.split("?")[0]))
         self.send_response(200 if body is not None else 404)
         self.send_header("Content-Length", str(len(body or b"")))
         self.end_headers()

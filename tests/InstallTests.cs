@@ -33,7 +33,7 @@ namespace Landaren.Tests {
     }
 
     static void ResetLocalizer() {
-      typeof(Config).Assembly.GetType("Landaren.Localizer").GetField("map", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+      typeof(Localizer).GetField("map", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
     }
 
     [Theory]
@@ -41,10 +41,10 @@ namespace Landaren.Tests {
     [InlineData("bad-host", "Unexpected download host: elsewhere.example")]
     [InlineData("unsafe-path", "Unsafe path: ..\\outside.txt")]
     public void InstallRefusesABrokenSource(string fault, string message) {
-      string d = NewHome();
+      NewHome();
       Assert.Equal(message, Assert.Throws<IOException>(() => Install(fault)).Message);
       Assert.False(JavaRuntime.Ready);
-      Assert.False(File.Exists(Path.Combine(d, "bin", "javaw.exe")));
+      Assert.False(File.Exists(JavaRuntime.Javaw));
       Assert.False(File.Exists(Path.Combine(Config.Home, "outside.txt")));
     }
 
@@ -85,7 +85,7 @@ namespace Landaren.Tests {
       string dir = Path.Combine(Config.Home, "launcher"), other = Path.Combine(dir, "LandarenLauncher-0123456789.jar");
       Directory.CreateDirectory(dir);
       File.WriteAllText(other, "old");
-      MethodInfo m = typeof(Config).Assembly.GetType("Landaren.Program").GetMethod("ExtractJar", BindingFlags.NonPublic | BindingFlags.Static);
+      MethodInfo m = typeof(Program).GetMethod("ExtractJar", BindingFlags.NonPublic | BindingFlags.Static);
       string jar = (string)m.Invoke(null, null);
       Assert.False(File.Exists(other));
       // A jar of the right size is taken as this build's (it may be locked by a running launcher).

@@ -33,7 +33,7 @@ namespace Landaren.Tests {
       Assert.Equal(0, code);
       Assert.Contains("arg: x\n", o);
       string d = Path.Combine(c, ".landaren", "runtime", "java-runtime-delta", "windows-x64");
-      Assert.Equal(File.ReadAllBytes(Path.Combine(Stubs.Runtime, "bin", "javaw.exe")), File.ReadAllBytes(Path.Combine(d, "bin", "javaw.exe")));
+      Assert.Equal(File.ReadAllBytes(Stubs.Javaw), File.ReadAllBytes(Path.Combine(d, "bin", "javaw.exe")));
       Assert.True(File.Exists(Path.Combine(d, "lib", "jvm.cfg")));
       Assert.Matches("^[0-9a-f]{40}$", File.ReadAllText(Path.Combine(d, ".landaren_ok")));
       Assert.True(File.Exists(Path.Combine(c, ".landaren", "runtime", "java-runtime-delta-windows-x64.json")));
@@ -54,15 +54,15 @@ namespace Landaren.Tests {
     // it runs java with them, and java runs the jar, which prints them.
     [Fact]
     public void UpdateSwapsTheExeAndRestartsIt() {
-      string c = Stubs.NewConfig(), exe = CopyExe(), javaw = Path.Combine(Stubs.Runtime, "bin", "javaw.exe");
+      string c = Stubs.NewConfig(), exe = CopyExe();
       Stubs.ReadyRuntime(c);
       string jar = Path.Combine(Stubs.Root, "src", "obj", "jar", "LandarenLauncher.jar");
-      var server = Stubs.Server("--offer-version", "1.0.10", "--offer-exe", "\"" + javaw + "\"");
+      var server = Stubs.Server("--offer-version", "1.0.10", "--offer-exe", "\"" + Stubs.Javaw + "\"");
       int code;
       string o;
       try { o = Stubs.Launch(exe, c, Stubs.Port(server), "-jar \"" + jar + "\" x \"a b\"", out code); } finally { server.Kill(); }
       Assert.Equal(0, code);
-      Assert.Equal(File.ReadAllBytes(javaw), File.ReadAllBytes(exe));
+      Assert.Equal(File.ReadAllBytes(Stubs.Javaw), File.ReadAllBytes(exe));
       Assert.Equal(File.ReadAllBytes(Stubs.Exe), File.ReadAllBytes(exe + ".old"));
       Assert.Contains("arg: x\narg: a b\n", o);
       Assert.DoesNotContain("landaren.starter", o);
@@ -77,7 +77,7 @@ namespace Landaren.Tests {
     public void RefusedUpdateLeavesTheExeAndStarts(string version, string fault, string flag) {
       string c = Stubs.NewConfig(), exe = CopyExe();
       Stubs.ReadyRuntime(c);
-      var server = Stubs.Server("--offer-version", version, "--offer-exe", "\"" + Path.Combine(Stubs.Runtime, "bin", "javaw.exe") + "\"",
+      var server = Stubs.Server("--offer-version", version, "--offer-exe", "\"" + Stubs.Javaw + "\"",
         "--fault=" + fault);
       int code;
       string o;

@@ -7,6 +7,7 @@ using System.IO;
 namespace Landaren.Tests {
   static class Stubs {
     public static readonly string Root = FindRoot(), Runtime = Path.Combine(Root, "stubs", "runtime"),
+      Javaw = Path.Combine(Runtime, "bin", "javaw.exe"),
       Certs = Path.Combine(Path.GetTempPath(), "landaren-certs-" + Guid.NewGuid().ToString("N")),
       Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Landaren.exe");
 
