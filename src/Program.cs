@@ -8,10 +8,8 @@
  * exception reaching Main's catch ends in an error box with exit code 1.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 
 namespace Landaren {
