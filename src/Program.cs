@@ -163,8 +163,7 @@ namespace Landaren {
                         }
                         if (!JavaRuntime.Ready) {
                             sp.Set(Localizer.Translate("Getting things ready for the first start..."), 0, "");
-                            Action<double, string> on = (p, d) => sp.Set(null, p, d);
-                            JavaRuntime.Install(on);
+                            JavaRuntime.Install((p, d) => sp.Set(null, p, d));
                         }
                     });
                     Application.Run(sp);

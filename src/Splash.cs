@@ -77,12 +77,10 @@ namespace Landaren {
         if (!IsHandleCreated) {   // before the window exists
           status = s ?? status; progress = p; detail = d ?? ""; return;
         }
-        string ss = s, dd = d;
-        double pp = p;
         BeginInvoke((Action)(() => {
-          if (ss != null) status = ss;
-          progress = pp;
-          detail = dd ?? "";
+          if (s != null) status = s;
+          progress = p;
+          detail = d ?? "";
           Invalidate();
         }));
       } catch { }
