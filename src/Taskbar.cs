@@ -14,10 +14,10 @@ using System.Threading;
 using System.Windows.Forms;
 
 namespace Landaren {
+  /// <summary>
+  /// Gives the game's windows the launcher's own taskbar identity, icon and title.
+  /// </summary>
   static class Taskbar {
-    /// <summary>
-    /// Gives the game's windows the launcher's own taskbar identity, icon and title.
-    /// </summary>
     // AppUserModelID of the unpackaged launcher.
     const string LooseId = "Shifting.ZensaVio.Desktop";
     const ushort VtLpwstr = 31;
@@ -80,13 +80,11 @@ namespace Landaren {
       } catch { return false; }
     }
 
-    /// <summary>
-    /// Tags every visible, unowned window of the process with the launcher's identity,
-    /// for up to two minutes, or twenty seconds after the first window was tagged.
-    /// </summary>
     delegate bool EnumProc(IntPtr hwnd, IntPtr lp);
 
     /// <summary>
+    /// Tags every visible, unowned window of the process with the launcher's identity,
+    /// for up to two minutes, or twenty seconds after the first window was tagged.
     /// Blocks the calling thread, polling every 150 ms, until the deadline passes or the process
     /// exits or can no longer be queried.
     /// </summary>
