@@ -107,7 +107,7 @@ namespace Landaren {
 
       // Progress is reported at most every 120 ms instead of once per 64 KB read.
       object gate = new object();
-      Action Worker = delegate() {
+      Action worker = delegate() {
         // Once any worker stores an error in failure, the others stop claiming entries after
         // finishing the one they hold.
         while (failure == null) {
@@ -159,17 +159,15 @@ namespace Landaren {
         }
       };
 
-      {
-        // Join keeps Install blocked until all eight threads have drained the list or stopped
-        // after a failure.
-        System.Threading.Thread[] threads = new System.Threading.Thread[8];
-        for (int i = 0; i < threads.Length; i++) {
-          threads[i] = new System.Threading.Thread(delegate() { Worker(); });
-          threads[i].IsBackground = true;
-          threads[i].Start();
-        }
-        foreach (System.Threading.Thread t in threads) t.Join();
+      // Join keeps Install blocked until all eight threads have drained the list or stopped
+      // after a failure.
+      System.Threading.Thread[] threads = new System.Threading.Thread[8];
+      for (int i = 0; i < threads.Length; i++) {
+        threads[i] = new System.Threading.Thread(delegate() { worker(); });
+        threads[i].IsBackground = true;
+        threads[i].Start();
       }
+      foreach (System.Threading.Thread t in threads) t.Join();
 
       if (failure != null) throw failure;
       // javaw.exe comes only from the manifest, so a manifest without it ends here with no marker
