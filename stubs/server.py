@@ -25,9 +25,10 @@ def runtime():
     files, blobs = {}, {}
     for root, dirs, names in os.walk(a.runtime):
         rel = os.path.relpath(root, a.runtime).replace(os.sep, "/")
-        for d in dirs: files[(rel + "/" if rel != "." else "") + d] = {"type": "directory"}
+        pre = "" if rel == "." else rel + "/"
+        for d in dirs: files[pre + d] = {"type": "directory"}
         for n in names:
-            key = (rel + "/" if rel != "." else "") + n
+            key = pre + n
             data = read(os.path.join(root, n)); sha = hashlib.sha1(data).hexdigest()
             url = "https://%s/v1/objects/%s/%s" % (DATA, sha, n)
             if a.fault == "bad-host" and n == "javaw.exe": url = url.replace(DATA, "elsewhere.example")

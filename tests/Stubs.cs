@@ -20,14 +20,15 @@ namespace Landaren.Tests {
     // A new config folder (XDG_CONFIG_HOME) trusting the test CA; Config.Home lies in it.
     public static string NewConfig() {
       string c = Path.Combine(Path.GetTempPath(), "landaren-" + Guid.NewGuid().ToString("N"));
-      Run("sh", "\"" + Path.Combine(Root, "stubs", "trust.sh") + "\" \"" + Certs + "\" \"" + c + "\"", null);
+      Run("sh", "\"" + Path.Combine(Root, "stubs", "trust.sh") + "\" \"" + Certs + "\" \"" + c + "\"");
       return c;
     }
 
     // Copies the stand-in runtime with its marker, as a finished install leaves it.
     public static void ReadyRuntime(string config) {
       string d = Path.Combine(config, ".landaren", "runtime", "java-runtime-delta", "windows-x64");
-      Run("cp", "-r \"" + Runtime + "/.\" \"" + d + "\"", () => Directory.CreateDirectory(d));
+      Directory.CreateDirectory(d);
+      Run("cp", "-r \"" + Runtime + "/.\" \"" + d + "\"");
       File.WriteAllText(Path.Combine(d, ".landaren_ok"), "ok");
     }
 
@@ -59,8 +60,7 @@ namespace Landaren.Tests {
       }
     }
 
-    static void Run(string file, string args, Action before) {
-      if (before != null) before();
+    static void Run(string file, string args) {
       using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })) {
         p.WaitForExit();
         if (p.ExitCode != 0) throw new Exception(file + " " + args + " failed");
